@@ -1,0 +1,7 @@
+namespace HostbarWin;
+
+public enum InstallLayout
+{
+    SingleExe,
+    Directory,
+}
