@@ -145,8 +145,8 @@ public static class SelfUpdate
                 throw new UpdateException("The update is implausibly large; refusing to download it.");
             }
 
-            await using Stream body = await response.Content.ReadAsStreamAsync(ct);
-            await using FileStream file = File.Create(zipPath);
+            using Stream body = await response.Content.ReadAsStreamAsync(ct);
+            using FileStream file = File.Create(zipPath);
             var buffer = new byte[64 << 10];
             long total = 0;
             int read;

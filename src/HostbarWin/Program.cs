@@ -1,0 +1,19 @@
+using System.Net;
+using System.Windows.Forms;
+
+namespace HostbarWin;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        SelfUpdate.FinishPendingUpdate(args);
+
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+
+        using var trayApp = new TrayApp(Dns.GetHostName());
+        Application.Run();
+    }
+}
