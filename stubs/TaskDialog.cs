@@ -96,10 +96,9 @@ internal static class TaskDialog
                 }
             };
             buttons.Controls.Add(control);
-            if (button == page.DefaultButton)
+            if (button == (page.DefaultButton ?? page.Buttons[0]))
             {
                 form.AcceptButton = control;
-                form.ActiveControl = control;
             }
         }
 
