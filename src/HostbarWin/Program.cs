@@ -11,7 +11,6 @@ internal static class Program
         SelfUpdate.FinishPendingUpdate(args);
 
         Application.EnableVisualStyles();
-        Application.SetCompatibleTextRenderingDefault(false);
 
         using var trayApp = new TrayApp(Dns.GetHostName());
         Application.Run();
