@@ -73,7 +73,8 @@ public sealed class TrayAppTests : IDisposable
         _publicIPv4Service.Delay = TimeSpan.Zero;
         Click(OpenMenu(app), "Refresh Now");
         WaitForSnapshot(app, snapshot => snapshot.LastUpdated is not null);
-        Thread.Sleep(1500);
+        var slowOneDone = DateTime.UtcNow.AddSeconds(1.5);
+        WaitFor(() => DateTime.UtcNow > slowOneDone); // pumps messages, so a stale result could publish
         Assert.Contains("Public IP: 203.0.113.2", Texts(OpenMenu(app)));
 
         _publicIPv4Service.Status = HttpStatusCode.ServiceUnavailable;
