@@ -468,18 +468,18 @@ internal sealed class TrayApp : IDisposable
         }
 
         var installButton = new TaskDialogButton("Install and Relaunch", true, true);
-        var latestButton = new TaskDialogButton("Later", true, true);
-        var dialog = new TaskDialogPage
+        var laterButton = new TaskDialogButton("Later", true, true);
+        var page = new TaskDialogPage
         {
             Caption = RunValueName,
             Heading = $"Hostbar {version} is available",
             Text = text,
             Icon = TaskDialogIcon.Information,
-            Buttons = { installButton, latestButton },
+            Buttons = { installButton, laterButton },
             DefaultButton = installButton
         };
 
-        if (TaskDialog.ShowDialog(dialog) != installButton)
+        if (TaskDialog.ShowDialog(page) != installButton)
         {
             return;
         }
