@@ -123,19 +123,11 @@ internal sealed class TrayApp : IDisposable
         // Status line
         if (snapshot.LastUpdated is { } updated)
         {
-            var item = new ToolStripMenuItem($"Updated {updated.LocalDateTime:t}")
-            {
-                Enabled = false
-            };
-            _menu.Items.Add(item);
+            _menu.Items.Add(new ToolStripMenuItem($"Updated {updated.LocalDateTime:t}") { Enabled = false });
         }
         else if (snapshot.LastError is { } error)
         {
-            var item = new ToolStripMenuItem(error)
-            {
-                Enabled = false
-            };
-            _menu.Items.Add(item);
+            _menu.Items.Add(new ToolStripMenuItem(error) { Enabled = false });
         }
 
         // Refresh Now
