@@ -93,8 +93,7 @@ public static class SelfUpdate
         // gets run; this just refuses to even download from elsewhere.
         if (!Uri.TryCreate(zipUrl, UriKind.Absolute, out Uri? uri)
             || uri.Scheme != Uri.UriSchemeHttps
-                ? true
-                : !string.Equals(uri.Host, AllowedDownloadHost, StringComparison.OrdinalIgnoreCase))
+            || !string.Equals(uri.Host, AllowedDownloadHost, StringComparison.OrdinalIgnoreCase))
         {
             throw new UpdateException(
                 $"The update location is not an https URL on {AllowedDownloadHost}.");
