@@ -1,6 +1,6 @@
 // SelfUpdate.cs -- download, verify and swap in a new build of the app.
 //
-// A `latest.json` manifest points at a zip of this app. The flow is: fetch the
+// An `appcast.json` manifest points at a zip of this app. The flow is: fetch the
 // manifest -> download the zip -> extract it to a temp folder -> verify the
 // Authenticode signature of the extracted exe -> copy it next to the running
 // exe as <name>.exe.new -> rename-swap (running exe -> .old, .new -> exe) ->
